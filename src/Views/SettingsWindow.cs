@@ -29,7 +29,7 @@ public partial class SettingsWindow : Window
     /// Each key is stored in its nav button's Tag and must match a case in Navigate's switch. A key
     /// with no case falls through to the About page.
     /// </summary>
-    static readonly (string key, string title, string glyph, string color)[] Pages =
+    internal static readonly (string key, string title, string glyph, string color)[] Pages =
     [
         ("General", "General", "\uE713", "#8E8E93"),
         ("Display", "Display", "\uE7F4", "#5E5CE6"),
@@ -347,17 +347,40 @@ public partial class SettingsWindow : Window
         var card = Section("Connection");
         Toggle(card, "Discord integration", "Mute and deafen from the island",
             () => S.DiscordEnabled, v => S.DiscordEnabled = v);
+        // The page is rebuilt after the change is saved, so it shows the chosen mode's rows.
+        Segments(card, "Mode", "Simple presses Discord's shortcuts; Advanced connects to Discord with your own app",
+            [("Simple", "Simple"), ("Advanced", "Advanced")], () => S.DiscordMode,
+            v => { S.DiscordMode = v; Dispatcher.BeginInvoke(() => Navigate("Discord")); });
 
-        card = Section("Shortcuts (like a Stream Deck)");
-        Note(card,
-            "Blend Island presses Discord's own keyboard shortcuts, so there is nothing to connect.\n" +
-            "In Discord: User Settings → Keybinds → Add a Keybind\n" +
-            "•  Toggle Mute  →  the shortcut below\n" +
-            "•  Toggle Deafen  →  the shortcut below");
-        ShortcutField(card, "Toggle Mute", () => S.DiscordMuteKey, v => S.DiscordMuteKey = v);
-        ShortcutField(card, "Toggle Deafen", () => S.DiscordDeafKey, v => S.DiscordDeafKey = v);
-        Row(card, "Out of sync?", "If you muted with the mouse inside Discord, the island can't see it. Reset its state here.",
-            PillButton("Reset", () => App.DiscordKeys.Reset()));
+        if (S.DiscordMode == "Advanced")
+        {
+            card = Section("Advanced");
+            TextField(card, "Client ID", () => S.DiscordClientId, v => S.DiscordClientId = v, false);
+            TextField(card, "Client secret", () => S.DiscordClientSecret, v => S.DiscordClientSecret = v, true);
+            TextField(card, "Redirect URI", () => S.DiscordRedirectUri, v => S.DiscordRedirectUri = v, false);
+            var status = new TextBlock { Text = App.Discord.Status, FontSize = 11, Foreground = (Brush)FindResource("SubText"), TextWrapping = TextWrapping.Wrap };
+            _discordHook = () => status.Text = App.Discord.Status;
+            App.Discord.StateChanged += _discordHook;
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+            buttons.Children.Add(PillButton("Connect", () => App.Discord.Authorize()));
+            buttons.Children.Add(PillButton("Log out", () => App.Discord.Logout()));
+            Row(card, "Status", status, buttons);
+            Toggle(card, "Notifications", "Show Discord notifications in the island",
+                () => S.DiscordNotifications, v => S.DiscordNotifications = v);
+        }
+        else
+        {
+            card = Section("Shortcuts (like a Stream Deck)");
+            Note(card,
+                "Blend Island presses Discord's own keyboard shortcuts, so there is nothing to connect.\n" +
+                "In Discord: User Settings → Keybinds → Add a Keybind\n" +
+                "•  Toggle Mute  →  the shortcut below\n" +
+                "•  Toggle Deafen  →  the shortcut below");
+            ShortcutField(card, "Toggle Mute", () => S.DiscordMuteKey, v => S.DiscordMuteKey = v);
+            ShortcutField(card, "Toggle Deafen", () => S.DiscordDeafKey, v => S.DiscordDeafKey = v);
+            Row(card, "Out of sync?", "If you muted with the mouse inside Discord, the island can't see it. Reset its state here.",
+                PillButton("Reset", () => App.DiscordKeys.Reset()));
+        }
 
         card = Section("In the island");
         Toggle(card, "Microphone indicator", "Mic in the small island while you're in a call (red when muted)",
