@@ -19,6 +19,7 @@ public sealed record LyricsResult(List<LyricLine>? Lines, bool Synced, bool Fail
 public static class LyricsService
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
+    private static readonly string Base = Environment.GetEnvironmentVariable("BLENDISLAND_LRCLIB") ?? "https://lrclib.net";
     private static readonly Dictionary<string, LyricsResult> Cache = new();
     /// <summary>
     /// Needs numeric minutes and seconds, so tags like [ar:…] are skipped. Extra timestamps on one
@@ -83,7 +84,7 @@ public static class LyricsService
     /// track, and returns the first usable variant (synced first, then plain).
     private static async Task<LyricsResult> Search(string query, TimeSpan duration)
     {
-        using var resp = await Http.GetAsync("https://lrclib.net/api/search?" + query);
+        using var resp = await Http.GetAsync(Base + "/api/search?" + query);
         if (!resp.IsSuccessStatusCode) return new(null, false, true);
 
         using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
