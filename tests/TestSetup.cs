@@ -17,6 +17,7 @@ static class TestSetup
     {
         // GetFolderPath answers "" for a folder that doesn't exist yet, so .config is made first.
         Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Home, true);
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
