@@ -6,11 +6,7 @@ public class SettingsTests
 {
     static readonly string FilePath = Path.Combine(AppSettings.Folder, "settings.json");
 
-    static void Write(string json)
-    {
-        Directory.CreateDirectory(AppSettings.Folder);
-        File.WriteAllText(FilePath, json);
-    }
+    static void Write(string json) => File.WriteAllText(FilePath, json);
 
     [Fact]
     public void SavedValuesSurviveLoad()

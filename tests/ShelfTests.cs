@@ -12,7 +12,6 @@ public class ShelfTests
         var file = Path.Combine(AppSettings.Folder, "shelf.json");
         var shelved = Path.Combine(TestSetup.Home, "report.txt");
         File.WriteAllText(shelved, "x");
-        Directory.CreateDirectory(AppSettings.Folder);
         File.WriteAllText(file, JsonSerializer.Serialize(new[] { shelved }));
 
         Assert.Empty(new ShelfStore(true).Items);

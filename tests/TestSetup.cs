@@ -23,5 +23,6 @@ static class TestSetup
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         if (!AppSettings.Folder.StartsWith(Home + Path.DirectorySeparatorChar))
             throw new InvalidOperationException("settings folder not redirected: " + AppSettings.Folder);
+        Directory.CreateDirectory(AppSettings.Folder);
     }
 }
