@@ -650,7 +650,7 @@ public partial class SettingsWindow : Window
         return b;
     }
 
-    static void Open(string target)
+    internal static void Open(string target)
     {
         // Shell execution opens a web address in the default browser and a folder in Explorer. Any
         // failure is swallowed, so a bad target leaves the window open instead of crashing it.
