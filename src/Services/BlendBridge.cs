@@ -19,6 +19,7 @@ public sealed class BlendBridge
     public event Action? Changed;
     public event Action? QuitRequested;               // plugin asked the app to quit
     private StreamWriter? _writer;
+    private Task _sends = Task.CompletedTask;
 
     public BlendBridge(Dispatcher ui) { _ui = ui; _ = Task.Run(Loop); }
 
@@ -81,8 +82,8 @@ public sealed class BlendBridge
     private void Send(string json)
     {
         var w = _writer; if (w is null) return;
-        // The write runs off the caller's thread. Locking the writer keeps concurrent lines whole,
-        // and failed writes are dropped.
-        _ = Task.Run(() => { try { lock (w) w.WriteLine(json); } catch { } });
+        // The writes run off the caller's thread, one after another in the order sent, so lines stay
+        // whole and a drag ends at the level chosen last. Failed writes are dropped.
+        lock (w) _sends = _sends.ContinueWith(_ => { try { w.WriteLine(json); } catch { } }, TaskScheduler.Default);
     }
 }

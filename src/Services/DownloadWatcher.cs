@@ -96,9 +96,9 @@ public sealed class DownloadWatcher
                     // inherit the start time and size from the prior transfer.
                     var prior = _active.Values.FirstOrDefault(x => !files.Contains(x.TempPath)
                         && Path.GetFileName(x.TempPath).StartsWith("Unconfirmed", StringComparison.OrdinalIgnoreCase));
-                    // The inherited Size is the baseline for the next delta. Starting from 0
-                    // instead would count the whole file as one tick's growth and spike the speed.
-                    d = new DownloadInfo { TempPath = path, Started = prior?.Started ?? now, Size = prior?.Size ?? 0 };
+                    // The inherited Size, or else the size now, is the baseline for the next delta.
+                    // Starting from 0 would count the whole file as one tick's growth and spike the speed.
+                    d = new DownloadInfo { TempPath = path, Started = prior?.Started ?? now, Size = prior?.Size ?? size };
                     // The prior entry is dropped here so the vanished-transfer pass below doesn't
                     // also process it.
                     if (prior is not null) _active.Remove(prior.TempPath);
@@ -171,7 +171,7 @@ public sealed class DownloadWatcher
 
                 seen.Add(key);
                 if (!_store.TryGetValue(key, out var d))
-                    _store[key] = d = new DownloadInfo { TempPath = key, IsStore = true,
+                    _store[key] = d = new DownloadInfo { TempPath = key, IsStore = true, Size = (long)st.BytesDownloaded,
                                                          Name = PrettyName(item.PackageFamilyName, item.ProductId) };
 
                 var bytes = (long)st.BytesDownloaded;

@@ -69,16 +69,16 @@ public sealed class MediaService {
         try {
             var sessions = _mgr.GetSessions();
             s = sessions.FirstOrDefault(se => se.GetPlaybackInfo()?.PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing);
-            // When nothing is playing, stay on the previously attached app while it still has a
-            // session, so pausing doesn't jump to whatever CurrentSession reports.
+            // When nothing is playing, stay on the attached session while it is still listed, else on
+            // another of its app's, so pausing doesn't jump to whatever CurrentSession reports.
             if (s == null && _session != null && sessions.Any(se => se.SourceAppUserModelId == _session.SourceAppUserModelId))
-                s = sessions.First(se => se.SourceAppUserModelId == _session.SourceAppUserModelId);
+                s = sessions.Contains(_session) ? _session : sessions.First(se => se.SourceAppUserModelId == _session.SourceAppUserModelId);
             s ??= _mgr.GetCurrentSession();
         } catch { }
-        // Sessions are compared by app id, not by object, so the 1.5 s poll keeps the current
-        // subscription and doesn't reload metadata on every tick. A switch to or from null always
-        // re-attaches.
-        if (s?.SourceAppUserModelId == _session?.SourceAppUserModelId && s != null && _session != null) return;
+        // The same session object keeps the current subscription, so the 1.5 s poll doesn't reload
+        // metadata on every tick, and staying without a session raises nothing. Another session,
+        // even one of the same app, and a switch to or from null re-attach.
+        if (s == _session) return;
         Attach(s);
     }
 

@@ -107,10 +107,11 @@ public sealed class AudioService
         try
         {
             var d = _enum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-            // When the default device changes, the old notification is unhooked and the rows are
-            // cleared, because their sessions belong to the old device.
-            if (d.ID == _deviceId) return;
-            if (_device is not null) _device.AudioEndpointVolume.OnVolumeNotification -= OnVolume;
+            // A fetch of the same device is released again. When the default device changes, the old
+            // notification is unhooked, the old device released and the rows are cleared, because
+            // their sessions belong to the old device.
+            if (d.ID == _deviceId) { d.Dispose(); return; }
+            if (_device is not null) { _device.AudioEndpointVolume.OnVolumeNotification -= OnVolume; _device.Dispose(); }
             _device = d; _deviceId = d.ID; DeviceName = d.FriendlyName;
             d.AudioEndpointVolume.OnVolumeNotification += OnVolume;
             Items.Clear();

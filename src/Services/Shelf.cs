@@ -40,7 +40,8 @@ public sealed class ShelfStore
                 foreach (var p in JsonSerializer.Deserialize<List<string>>(File.ReadAllText(FilePath)) ?? new())
                     if (File.Exists(p) || Directory.Exists(p)) Items.Add(Make(p));
         }
-        catch { }
+        // The unreadable file is kept as .bad because the next save overwrites shelf.json.
+        catch { try { File.Copy(FilePath, FilePath + ".bad", true); } catch { } }
     }
 
     static ShelfItem Make(string p) => new() { Path = p, Thumb = Native.Thumbnail(p, 96) };

@@ -69,7 +69,8 @@ public sealed class TodoStore
                     Add(it, save: false);
                 }
         }
-        catch { }
+        // The unreadable file is kept as .bad because the next save overwrites todo.json.
+        catch { try { File.Copy(FilePath, FilePath + ".bad", true); } catch { } }
     }
 
     public int DoneCount => Items.Count(i => i.Done);

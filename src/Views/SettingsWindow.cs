@@ -66,8 +66,9 @@ public partial class SettingsWindow : Window
     {
         // DragMove throws unless the left button is down, hence the state check. Only clicks whose
         // original source is a Border or Grid start a drag, so clicks on text boxes, switches and
-        // buttons keep working. The right column's Transparent background makes its empty area
-        // hit-testable for this.
+        // buttons keep working; the clickable Borders (nav buttons, screen tiles) mark the press
+        // handled, so it never reaches here. The right column's Transparent background makes its
+        // empty area hit-testable for this.
         if (e.ButtonState == MouseButtonState.Pressed && e.OriginalSource is Border or Grid) DragMove();
     }
 
@@ -100,6 +101,7 @@ public partial class SettingsWindow : Window
             Margin = new Thickness(0, 1, 0, 1), Tag = key, Cursor = Cursors.Hand,
             Background = Brushes.Transparent,
         };
+        b.MouseLeftButtonDown += (_, e) => e.Handled = true;
         b.MouseLeftButtonUp += (_, _) => Navigate(key);
         // Hover only repaints non-selected buttons, so the selected fill (0x2C2C2E) is not
         // replaced by the hover fill (0x222224) or cleared on leave.
@@ -272,6 +274,7 @@ public partial class SettingsWindow : Window
             };
             // Tiles save directly and rebuild the page so the border and marker move to the chosen
             // screen.
+            tile.MouseLeftButtonDown += (_, e) => e.Handled = true;
             tile.MouseLeftButtonUp += (_, _) => { S.DisplayIndex = idx; S.Save(); Navigate("Display"); };
             Canvas.SetLeft(tile, ox + (screen.Bounds.Left - minX) * k);
             Canvas.SetTop(tile, (screen.Bounds.Top - minY) * k);
