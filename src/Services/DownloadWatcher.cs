@@ -170,11 +170,11 @@ public sealed class DownloadWatcher
                 if (!active) continue;
 
                 seen.Add(key);
+                var bytes = (long)st.BytesDownloaded;
                 if (!_store.TryGetValue(key, out var d))
-                    _store[key] = d = new DownloadInfo { TempPath = key, IsStore = true, Size = (long)st.BytesDownloaded,
+                    _store[key] = d = new DownloadInfo { TempPath = key, IsStore = true, Size = bytes,
                                                          Name = PrettyName(item.PackageFamilyName, item.ProductId) };
 
-                var bytes = (long)st.BytesDownloaded;
                 var inst  = Math.Max(0, bytes - d.Size) / dt;     // download-speed signal
                 d.Speed   = d.Speed == 0 ? inst : d.Speed * 0.7 + inst * 0.3;
                 d.Size    = bytes;
