@@ -71,8 +71,8 @@ public sealed class MediaService {
             s = sessions.FirstOrDefault(se => se.GetPlaybackInfo()?.PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing);
             // When nothing is playing, stay on the attached session while it is still listed, else on
             // another of its app's, so pausing doesn't jump to whatever CurrentSession reports.
-            if (s == null && _session != null && sessions.Any(se => se.SourceAppUserModelId == _session.SourceAppUserModelId))
-                s = sessions.Contains(_session) ? _session : sessions.First(se => se.SourceAppUserModelId == _session.SourceAppUserModelId);
+            if (s == null && _session != null)
+                s = sessions.Contains(_session) ? _session : sessions.FirstOrDefault(se => se.SourceAppUserModelId == _session.SourceAppUserModelId);
             s ??= _mgr.GetCurrentSession();
         } catch { }
         // The same session object keeps the current subscription, so the 1.5 s poll doesn't reload
